@@ -41,7 +41,7 @@ namespace GdSystemMonitor.Service
             }
         }
 
-        private static IHostBuilder CreateHostBuilder(string[] args) =>
+        internal static IHostBuilder CreateHostBuilder(string[] args) =>
             Host.CreateDefaultBuilder(args)
                 .UseWindowsService()
                 .ConfigureServices((_, services) =>
@@ -81,7 +81,7 @@ namespace GdSystemMonitor.Service
                     // Removes the default providers so NLog, added by UseNLog below, is the only
                     // sink; Trace lets the NLog configuration do the filtering.
                     logging.ClearProviders();
-                    logging.SetMinimumLevel(LogLevel.Trace);
+                    logging.SetMinimumLevel(Microsoft.Extensions.Logging.LogLevel.Trace);
                 })
                 .UseNLog();
     }
