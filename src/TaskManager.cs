@@ -139,7 +139,7 @@ namespace GdSystemMonitor.Service
                 t.NextRunTime = CalculateTaskNextRunTime(t, initialRunCalculation: true);
                 if (t.NextRunTime == null)
                 {
-                    _logger.LogInformation("{LogPrefix}Task is not scheduled to run", t.Name);
+                    _logger.LogInformation("{LogPrefix}Task is not scheduled to run", t.LogPrefix);
                 }
                 else
                 {
@@ -180,11 +180,11 @@ namespace GdSystemMonitor.Service
             task.RunCount++;
             _logger.LogInformation("{LogPrefix}Task started", task.LogPrefix);
 
-            // Created once and reused; an unknown TaskType throws here, outside the try, so the
-            // exception goes to the loop's error handler and NextRunTime is not updated.
-            task.TaskRunner ??= CreateWatchdog(task.Type);
             try
             {
+                // Created once and reused; an unknown TaskType or a helper that is not registered
+                // throws here and is logged as a task error, so the task is still rescheduled.
+                task.TaskRunner ??= CreateWatchdog(task.Type);
                 if (CanRunTask(task))
                 {
                     await task.TaskRunner.Run(task, cToken);
