@@ -116,5 +116,9 @@ public class ApplicationPool : IisObject
 {
     internal ApplicationPool(ServerManager serverManager, string name, ObjectState state) : base(serverManager, name, state) { }
 
-    public ObjectState Recycle() => SetState(ObjectState.Started);
+    /// <summary>
+    /// Restarts the pool's worker processes; the pool keeps its state, so a stopped pool stays
+    /// stopped.
+    /// </summary>
+    public ObjectState Recycle() => SetState(State);
 }
