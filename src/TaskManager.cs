@@ -88,11 +88,11 @@ namespace GdSystemMonitor.Service
                         // lets the next loop pass pick a new minimum.
                         if (runTasks.Any()) await Task.WhenAll(runTasks);
                     }
-                    catch (Exception exception)
+                    catch (Exception exception) when (!cToken.IsCancellationRequested)
                     {
                         _logger.LogError(exception, "Task manager error; Will wait 30 seconds before resuming");
                         // The delay keeps a repeating error from spinning the loop; cancellation
-                        // during the delay ends ExecuteAsync through the outer handler.
+                        // (a wait cut short when the service stops) ends ExecuteAsync unlogged.
                         await Task.Delay(TimeSpan.FromSeconds(30), cToken);
                     }
                     finally
@@ -101,7 +101,7 @@ namespace GdSystemMonitor.Service
                     }
                 }
             }
-            catch (Exception exception)
+            catch (Exception exception) when (!cToken.IsCancellationRequested)
             {
                 _logger.LogError(exception, "Critical task manager error; Cannot continue");
                 throw;
@@ -235,12 +235,12 @@ namespace GdSystemMonitor.Service
                         return false;
                     }
 
-                    // Only the first matching file is looked at; if it has expired it is deleted
-                    // and the method returns, so later matching files are checked on the next run.
+                    // An expired file is deleted and the next matching file is checked, so a fresh
+                    // one still skips the task.
                     File.Delete(commandFilePath);
                     _logger.LogInformation("{LogPrefix}Deleted expired command file '{FileName}'. '{TaskName}' task will proceed", task.LogPrefix, fileName, task.Name);
 
-                    return true;
+                    continue;
                 }
             }
             catch (Exception exception)
