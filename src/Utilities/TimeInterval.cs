@@ -31,9 +31,8 @@ namespace GdSystemMonitor.Service.Utilities
 
         public override string ToString()
         {
-            // Adds a plural "s" to the lowercased enum name when Value is not 1, for example "5
-            // minutess" when the unit name already ends in s.
-            var unit = Value == 1 ? Unit.ToString().ToLower() : Unit.ToString().ToLower() + "s";
+            // The enum names are plural; a Value of 1 drops the "s", for example "1 minute".
+            var unit = Value == 1 ? Unit.ToString().ToLower().TrimEnd('s') : Unit.ToString().ToLower();
             return $"{Value} {unit}";
         }
     }
