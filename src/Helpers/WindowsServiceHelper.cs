@@ -153,7 +153,7 @@ public class WindowsServiceHelper : IWindowsServiceHelper
     {
         try
         {
-            var process = Process.GetProcessById(processId);
+            using var process = Process.GetProcessById(processId);
             var processName = process.ProcessName;
 
             _logger.LogInformation(
