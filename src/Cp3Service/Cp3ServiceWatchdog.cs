@@ -18,6 +18,7 @@ namespace GdSystemMonitor.Service.Cp3Service
         private readonly ILogger<Cp3ServiceWatchdog> _logger;
         private readonly ISettingsService _settingsService;
         private readonly IWebServiceHelper _webServiceHelper;
+        private const string LogPrefix = "CP3 Service: ";
 
         public Cp3ServiceWatchdog(ILogger<Cp3ServiceWatchdog> logger, ISettingsService settingsService, IWebServiceHelper webServiceHelper)
         {
@@ -40,15 +41,15 @@ namespace GdSystemMonitor.Service.Cp3Service
                 
                 string healthCheckEndpoint = new Uri(new Uri(baseUrl), "/api/service/status?connectionStatusOnly=true").ToString();
                 
-                bool isHealthy = await _webServiceHelper.IsServiceHealthy(healthCheckEndpoint, cToken);
+                bool isHealthy = await _webServiceHelper.IsServiceHealthy(healthCheckEndpoint, LogPrefix, cToken);
                 
                 if (!isHealthy)
                 {
                     _logger.LogWarning("{ServiceName} is unhealthy. Restarting site and app pool", "CP3 Service");
                     // Site and app pool share the name "cp3-service"; both are restarted for the
                     // same failure.
-                    _webServiceHelper.RestartSite("cp3-service");
-                    _webServiceHelper.RecycleAppPool("cp3-service");
+                    _webServiceHelper.RestartSite("cp3-service", LogPrefix);
+                    _webServiceHelper.StartOrRecycleAppPool("cp3-service", LogPrefix);
                 }
             }
             catch (Exception e)
