@@ -194,12 +194,9 @@ public class WindowsServiceHelper : IWindowsServiceHelper
             using var searcher = new ManagementObjectSearcher(query);
             using var collection = searcher.Get();
 
-            foreach (var o in collection)
+            foreach (var managementObject in collection)
             {
-                var managementObjectGetDelegate = o;
-
-                // ReSharper disable once UseIsOperator.1
-                if (managementObjectGetDelegate["ProcessId"] is uint processId)
+                if (managementObject["ProcessId"] is uint processId)
                     return (int) processId;
             }
         }
