@@ -7,8 +7,8 @@ using System.Threading.Tasks;
 namespace GdSystemMonitor.Service.TaskRunners.Restarters;
 
 /// <summary>
-/// Runner for WebServiceWatchdog tasks: probes the health endpoint, then restarts the site and its
-/// app pool.
+/// Runner for WebServiceRestarter tasks: probes the health endpoint, then restarts the site and
+/// its app pool.
 /// </summary>
 public class WebServiceRestarter : ITaskRunner
 {

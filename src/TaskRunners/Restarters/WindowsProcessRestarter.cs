@@ -7,7 +7,7 @@ using System.Threading.Tasks;
 namespace GdSystemMonitor.Service.TaskRunners.Restarters;
 
 /// <summary>
-/// Runner for WindowsProcessWatchdog tasks: restarts the process unless a blocking process is
+/// Runner for WindowsProcessRestarter tasks: restarts the process unless a blocking process is
 /// running.
 /// </summary>
 public class WindowsProcessRestarter : ITaskRunner

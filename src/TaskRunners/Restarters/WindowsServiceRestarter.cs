@@ -7,7 +7,8 @@ using System.Threading.Tasks;
 namespace GdSystemMonitor.Service.TaskRunners.Restarters;
 
 /// <summary>
-/// Runner for WindowsServiceWatchdog tasks: stops the service if running, then always starts it.
+/// Runner for WindowsServiceRestarter tasks: stops the service if running, then always starts
+/// it.
 /// </summary>
 public class WindowsServiceRestarter : ITaskRunner
 {
