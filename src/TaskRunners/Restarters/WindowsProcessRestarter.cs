@@ -83,8 +83,7 @@ public class WindowsProcessRestarter : ITaskRunner
 
     private void StopWindowsProcess(MonitorTask task)
     {
-        // Logs the process name, not the exe path, although the placeholder is named TaskExePath.
-        _logger.LogInformation("{LogPrefix}Stopping process '{TaskExePath}'", task.LogPrefix, task.ProcessName);
+        _logger.LogInformation("{LogPrefix}Stopping process '{ProcessName}'", task.LogPrefix, task.ProcessName);
         _windowsProcessHelper.Stop(task.ProcessName!, task.LogPrefix);
     }
 }
