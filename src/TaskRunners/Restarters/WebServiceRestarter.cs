@@ -53,8 +53,6 @@ public class WebServiceRestarter : ITaskRunner
 
         _logger.LogInformation("{LogPrefix}Sending test request to {HealthCheckUrl}", task.LogPrefix, healthCheckUrl);
 
-        bool isHealthy = await _webServiceHelper.IsServiceHealthy(healthCheckUrl, task.LogPrefix, cToken);
-
-        return isHealthy;
+        return await _webServiceHelper.IsServiceHealthy(healthCheckUrl, task.LogPrefix, cToken);
     }
 }

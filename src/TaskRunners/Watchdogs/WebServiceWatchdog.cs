@@ -68,8 +68,7 @@ namespace GdSystemMonitor.Service.TaskRunners.Watchdogs
             if (task.BaseUrl == null) throw new ArgumentNullException(nameof(MonitorTask.BaseUrl));
             var healthCheckUrl = new Uri(new Uri(task.BaseUrl), task.HealthCheckEndpoint).ToString();
             _logger.LogInformation("{LogPrefix}Sending test request to {HealthCheckUrl}", task.LogPrefix, healthCheckUrl);
-            var isWebServiceHealthy = await _webServiceHelper.IsServiceHealthy(healthCheckUrl, task.LogPrefix, cToken);
-            return isWebServiceHealthy;
+            return await _webServiceHelper.IsServiceHealthy(healthCheckUrl, task.LogPrefix, cToken);
         }
     }
 }
