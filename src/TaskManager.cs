@@ -184,7 +184,7 @@ namespace GdSystemMonitor.Service
             {
                 // Created once and reused; an unknown TaskType or a helper that is not registered
                 // throws here and is logged as a task error, so the task is still rescheduled.
-                task.TaskRunner ??= CreateWatchdog(task.Type);
+                task.TaskRunner ??= CreateTaskRunner(task.Type);
                 if (CanRunTask(task))
                 {
                     await task.TaskRunner.Run(task, cToken);
@@ -252,7 +252,7 @@ namespace GdSystemMonitor.Service
             return true;
         }
 
-        private ITaskRunner CreateWatchdog(TaskType taskType)
+        private ITaskRunner CreateTaskRunner(TaskType taskType)
         {
             return taskType switch
             {
