@@ -17,7 +17,7 @@ namespace GdSystemMonitor.Service
             try
             {
                 var version = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version?.ToString() ?? "?.?.?.?";
-                logger.Info($"********************");
+                logger.Info("********************");
                 logger.Info($"*** Starting GD System Monitor {version} ***");
 
                 CreateHostBuilder(args)
