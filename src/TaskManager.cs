@@ -239,8 +239,6 @@ namespace GdSystemMonitor.Service
                     // one still skips the task.
                     File.Delete(commandFilePath);
                     _logger.LogInformation("{LogPrefix}Deleted expired command file '{FileName}'. '{TaskName}' task will proceed", task.LogPrefix, fileName, task.Name);
-
-                    continue;
                 }
             }
             catch (Exception exception)
